@@ -1,0 +1,6 @@
+using moddingSuite.Model.Ndfbin;
+using moddingSuite.Model.Ndfbin.Types.AllTypes;
+
+namespace WGPatcher
+{
+}
