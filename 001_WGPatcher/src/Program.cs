@@ -12,6 +12,7 @@ namespace WGPatcher
         internal static readonly Dictionary<string, Action> Actions = new Dictionary<string, Action>
         {
             {"apply", new WGPatcher.Actions.Patch()},         // Same thing, just better keyword
+            {"diff", new WGPatcher.Actions.Diff()},           // Writes the changes between two archives
             {"dump", new WGPatcher.Actions.Dump()},
             {"index", new WGPatcher.Actions.Index()},         // Catalogs files
             {"help", new WGPatcher.Actions.Usage()},          // Simple alias

@@ -108,6 +108,7 @@ namespace WGPatcher.Actions
                         {
                             // ADD
                             xmlInstance.Add(new XAttribute("action", "create"));
+                            xmlClass.Add(xmlInstance);
                             continue;
                         }
 
@@ -115,10 +116,16 @@ namespace WGPatcher.Actions
                         {
                             NdfPropertyValue propNew =
                                 instNew.PropertyValues.Single(p => p.Property.Name == propOld.Property.Name);
+                            if (propNew.Value.ToString() != propOld.Value.ToString())
+                                xmlInstance.Add(Dump.SaveNdfProperty(propNew, efOld.Path));
                         }
 
+                        if (xmlInstance.HasElements)
+                            xmlClass.Add(xmlInstance);
                     }
 
+                    if (xmlClass.HasElements)
+                        xml.Root.Add(xmlClass);
                 }
 
             }

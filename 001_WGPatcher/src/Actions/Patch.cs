@@ -705,7 +705,9 @@ namespace WGPatcher.Actions
                         List<NdfObject> obj = new List<NdfObject>();
                         if (CreatedInstances.ContainsKey(propValue.ToUpper()))
                         {
-                            obj.Add(CreatedInstances[propValue.ToUpper()]);
+                            // The instance is looked up again in this read of the ndfbin, which is the one saved.
+                            NdfObject created = CreatedInstances[propValue.ToUpper()];
+                            obj.AddRange(b.Classes.Where(cl => cl.Name == created.Class.Name).SelectMany(cl => cl.Instances).Where(o => o.Id == created.Id));
                         }
                         
                         return obj;

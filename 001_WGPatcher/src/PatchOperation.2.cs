@@ -1,6 +1,0 @@
-using moddingSuite.Model.Ndfbin;
-using moddingSuite.Model.Ndfbin.Types.AllTypes;
-
-namespace WGPatcher
-{
-}
