@@ -43,7 +43,7 @@ namespace WGTests
     </instance>
     <instance id='2'>
       <value property='Name' type='String'>Leo</value>
-      <value property='Cost' type='Int32'>140</value>
+      <value property='Cost' type='Int32'>140</value><value property='Main' type='ObjectReference' instance='3'/>
       <value property='Weapons' type='Collection'><value type='Int32'>1</value><value type='Int32'>2</value><value type='Int32'>3</value></value>
     </instance>
   </class>

@@ -840,7 +840,7 @@ namespace WGPatcher.Actions
                 NdfObjectReference rh = (NdfObjectReference) haystack;
                 // A match needs both the instance id and the class id, because ids are compared
                 // per class.
-                if ((rh.InstanceId == needle.Id) && (rh.Class.Id == needle.Class.Id))
+                if ((rh.InstanceId == needle.Id) && (rh.Class?.Id == needle.Class.Id))
                 {
                     return true;
                 }
