@@ -117,15 +117,21 @@ namespace WGPatcher.Actions
                             NdfPropertyValue propNew =
                                 instNew.PropertyValues.Single(p => p.Property.Name == propOld.Property.Name);
                             if (propNew.Value.ToString() != propOld.Value.ToString())
+                            {
                                 xmlInstance.Add(Dump.SaveNdfProperty(propNew, efOld.Path));
+                            }
                         }
 
                         if (xmlInstance.HasElements)
+                        {
                             xmlClass.Add(xmlInstance);
+                        }
                     }
 
                     if (xmlClass.HasElements)
+                    {
                         xml.Root.Add(xmlClass);
+                    }
                 }
 
             }
