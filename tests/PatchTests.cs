@@ -64,14 +64,18 @@ namespace WGTests
 </changes></ndfpatch>
 <ndfpatch ndf='UNITS' table='TWeapon'><matchconditions><matchcondition property='Name'>Gun</matchcondition></matchconditions><changes>
   <change property='Tags' operation='clear'/>
+</changes></ndfpatch>
+<ndfpatch ndf='UNITS' table='TUnit'><changes>
+  <change property='Weapons' operation='select'/>
+  <change operation='append' type='Int32'>5</change>
 </changes></ndfpatch>");
 
             Assert.Equal("[road: 80, off: [1, 2], air: True]", Val(b, "TUnit", 0, "Speeds"));
             Assert.Equal("null", Val(b, "TUnit", 0, "Weapons"));
             Assert.Equal("null", Val(b, "TUnit", 0, "Main"));
             Assert.Equal("130", Val(b, "TUnit", 0, "Cost"));
-            Assert.Equal("[[7, 8, 9], 200]", Val(b, "TUnit", 1, "Weapons"));
-            Assert.Equal("[20, 3, null]", Val(b, "TUnit", 2, "Weapons"));
+            Assert.Equal("[[7, 8, 9], 200, 5]", Val(b, "TUnit", 1, "Weapons"));
+            Assert.Equal("[20, 3, null, 5]", Val(b, "TUnit", 2, "Weapons"));
             Assert.Equal("[]", Val(b, "TWeapon", 0, "Tags"));
         }
 
@@ -80,7 +84,7 @@ namespace WGTests
         {
             var types = new[]
             {
-                ("Boolean", "True", "True"), ("Single", "1.5", "1.5"), ("Double", "2.5", "2.5"),
+                ("Boolean", "True", "True"), ("Single", "1.5", "1.5"), ("Double", "1.2345678901", "1.2345678901"),
                 ("Guid", "00000000-0000-0000-0000-000000000001", "00000000-0000-0000-0000-000000000001"),
                 ("Int16", "-3", "-3"), ("Int32", "70000", "70000"), ("Int8", "200", "200"), ("UInt16", "65535", "65535"),
                 ("UInt32", "4000000000", "4000000000"), ("WString", "wide", "wide"), ("LocalisationHash", "00FF10", "00FF10"),
@@ -104,6 +108,8 @@ namespace WGTests
 <ndfcreate name='NewGun' ndf='UNITS' table='TWeapon'/>
 <ndfpatch ndf='UNITS' table='TWeapon'><matchconditions><matchcondition property='__createdby'>newgun</matchcondition></matchconditions>
   <changes><change property='Name' type='WString'>Cannon</change></changes></ndfpatch>
+<ndfpatch ndf='UNITS' table='TWeapon'><matchconditions><matchcondition property='__createdby'>NewGun</matchcondition>
+  <matchcondition property='Name'>Gun</matchcondition></matchconditions><changes><change property='Damage' type='Single'>7</change></changes></ndfpatch>
 <ndfadd ndf='pc/ndf/ammo.ndfbin' table='TAmmo'/>
 <ndfdelete ndf='pc/ndf/ammo.ndfbin' table='TAmmo'><matchconditions><matchcondition property='Caliber'>125</matchcondition></matchconditions></ndfdelete>
 <ndfdelete ndf='pc/ndf/ammo.ndfbin' table='TSmoke'/>");

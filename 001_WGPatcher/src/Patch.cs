@@ -107,7 +107,7 @@ namespace WGPatcher
                 Console.WriteLine("Processing patch file {0}", patch);
                 // Element names in this check are case-sensitive, unlike the dispatch below, which
                 // lowercases them.
-                if (doc.Root.Name != "wargamepatch" || !doc.Root.Elements("ndfpatch").Any())
+                if (doc.Root.Name != "wargamepatch" || !doc.Root.Elements().Any(el => el.Name == "ndfpatch" || el.Name == "ndfcreate" || el.Name == "ndfadd" || el.Name == "ndfdelete"))
                 {
                     Console.WriteLine("ERROR: XML file is in incorrect format or contains no patches!");
                     continue;
@@ -260,7 +260,7 @@ namespace WGPatcher
             // Without matchconditions every change applies to every instance of the table.
             IEnumerable<NdfObject> objsToEdit = c.Instances;
             if (patch.Element("matchconditions") != null)
-                objsToEdit = ApplyMatchFilters(objsToEdit, patch.Element("matchconditions").Elements("matchcondition"), tableName);
+                objsToEdit = ApplyMatchFilters(objsToEdit, patch.Element("matchconditions").Elements("matchcondition"), tableName).ToList();
 
             Console.WriteLine("INFO: patch {0} affects {1} entries in {2}", _name, objsToEdit.Count(), tableName);
 
@@ -367,9 +367,9 @@ namespace WGPatcher
                             {
                                 if (((NdfCollection)propVal.Value).First().Value.Type == NdfType.Map)
                                 {
-                                    // Update the value of the existing key in the value map
+                                    // Delete the list entry with the specified key
                                     var map = (NdfMap)((NdfCollection)propVal.Value).Single(le => ((NdfMap)le.Value).Key.ToString() == key).Value;
-                                    ((MapValueHolder)map.Value).Value = newValue;
+                                    ((NdfCollection)propVal.Value).Remove(map);
                                 }
                                 else
                                     // Delete the list entry at the specified index
@@ -411,7 +411,7 @@ namespace WGPatcher
             if (propType == NdfType.Float32)
                 return new NdfSingle(float.Parse(change.Value));
             if (propType == NdfType.Float64)
-                return new NdfSingle(float.Parse(change.Value));
+                return new NdfDouble(double.Parse(change.Value));
             if (propType == NdfType.Guid)
                 return new NdfGuid(Guid.Parse(change.Value));
             if (propType == NdfType.Int16)

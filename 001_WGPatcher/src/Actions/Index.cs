@@ -105,6 +105,8 @@ namespace WGPatcher.Actions
                 // Move to the next iter-ID
                 LatestivDir = new DirectoryInfo(Path.Combine(InitialDirectory.FullName, LatestOvDir.Name));
             }
+
+            File.Delete(_tempPath);
         }
 
         /// <summary>
@@ -121,8 +123,8 @@ namespace WGPatcher.Actions
                     // Map supplemental file into Data.dat and extract it
                     byte[] data = file.GetRawData(entry);
 
-                    // The temp file is reused for every .ppk, so old contents are cleared before
-                    // writing.
+                    // The temp file is reused for every .ppk at this depth, so old contents are
+                    // cleared before writing.
                     if (File.Exists(this._tempPath))
                     {
                         File.Delete(this._tempPath);
@@ -138,7 +140,12 @@ namespace WGPatcher.Actions
                     try
                     {
                         srcFile.ParseEdataFile();
+                        // Nested .ppk files get their own temp file, as srcFile still reads this one.
+                        string outerTempPath = this._tempPath;
+                        this._tempPath = System.IO.Path.GetTempFileName();
                         this.ExportDataFile(srcFile, prefix + entry.Path + ":", fileName + ":" + entry.Name);
+                        File.Delete(this._tempPath);
+                        this._tempPath = outerTempPath;
                     }
                     catch (NotSupportedException)
                     {

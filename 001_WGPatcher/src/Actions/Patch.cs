@@ -148,11 +148,10 @@ namespace WGPatcher.Actions
                 }
                 Console.WriteLine("Processing patch file {0}", patch);
 
-                // The file is rejected only when the root is not "wargamepatch" or has no ndfpatch
-                // child. A file holding only ndfcreate or ndfdelete elements is therefore rejected
-                // too.
+                // The file is rejected only when the root is not "wargamepatch" or has no ndfpatch,
+                // ndfcreate, ndfadd or ndfdelete child.
                 if ((doc.Root.Name != "wargamepatch")
-                    || !doc.Root.Elements("ndfpatch").Any())
+                    || !doc.Root.Elements().Any(el => (el.Name == "ndfpatch") || (el.Name == "ndfcreate") || (el.Name == "ndfadd") || (el.Name == "ndfdelete")))
                 {
                     Console.WriteLine("ERROR: XML file is in incorrect format or contains no patches!");
                     continue;
@@ -336,11 +335,11 @@ namespace WGPatcher.Actions
                 return;
             }
 
-            // The Context stack persists across changes and across instances. A select on one
-            // instance that has no matching unselect is still active for the first change on the
-            // next instance.
+            // The Context stack persists across changes and is cleared for each instance. A select
+            // with no matching unselect stays active until the instance's last change.
             foreach (NdfObject ndfObject in instancesToEdit)
             {
+                Context.Clear();
                 foreach (XElement change in patch.Element("changes").Elements("change"))
                 {
                     string operation = change.Attribute("operation")?.Value?.ToLower();
@@ -537,8 +536,7 @@ namespace WGPatcher.Actions
         {
             if (propType == NdfType.Boolean) return new NdfBoolean(bool.Parse(change.Value));
             if (propType == NdfType.Single) return new NdfSingle(float.Parse(change.Value));
-            // Double values are built as NdfSingle from a float parse.
-            if (propType == NdfType.Double) return new NdfSingle(float.Parse(change.Value));
+            if (propType == NdfType.Double) return new NdfDouble(double.Parse(change.Value));
             if (propType == NdfType.Guid) return new NdfGuid(Guid.Parse(change.Value));
             if (propType == NdfType.Int16) return new NdfInt16(short.Parse(change.Value));
             if (propType == NdfType.Int32) return new NdfInt32(int.Parse(change.Value));
@@ -710,7 +708,7 @@ namespace WGPatcher.Actions
                             obj.AddRange(b.Classes.Where(cl => cl.Name == created.Class.Name).SelectMany(cl => cl.Instances).Where(o => o.Id == created.Id));
                         }
                         
-                        return obj;
+                        objsToEdit = obj;
                     }
                     else
                     {

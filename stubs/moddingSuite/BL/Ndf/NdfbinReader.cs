@@ -79,6 +79,7 @@ namespace moddingSuite.BL.Ndf
                 case NdfType.UInt16: return new NdfUInt16(ushort.Parse(text));
                 case NdfType.UInt32: return new NdfUInt32(uint.Parse(text));
                 case NdfType.Single: return new NdfSingle(float.Parse(text));
+                case NdfType.Double: return new NdfDouble(double.Parse(text));
                 case NdfType.Guid: return new NdfGuid(Guid.Parse(text));
                 case NdfType.WString: return new NdfWideString(text);
                 case NdfType.String: return new NdfString(NdfBinary.Intern(binary.Strings, text));

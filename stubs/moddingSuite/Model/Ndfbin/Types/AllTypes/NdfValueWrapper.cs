@@ -65,6 +65,11 @@ namespace moddingSuite.Model.Ndfbin.Types.AllTypes
         public NdfSingle(float value) : base(NdfType.Single, value) { }
     }
 
+    public class NdfDouble : NdfFlatValueWrapper
+    {
+        public NdfDouble(double value) : base(NdfType.Double, value) { }
+    }
+
     public class NdfGuid : NdfFlatValueWrapper
     {
         public NdfGuid(Guid value) : base(NdfType.Guid, value) { }
