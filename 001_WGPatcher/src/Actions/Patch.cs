@@ -373,8 +373,7 @@ namespace WGPatcher.Actions
                         // else branch addresses the selected collection on top of Context.
                         if (Context.Count == 0)
                         {
-                            if (string.IsNullOrWhiteSpace(propertyName)
-                                && (Context.Count == 0))
+                            if (string.IsNullOrWhiteSpace(propertyName))
                             {
                                 Console.WriteLine(
                                         "WARNING: Property name not specified for patch {0}, skipping",
@@ -383,8 +382,7 @@ namespace WGPatcher.Actions
                             }
 
                             // Property names are compared exactly, including case.
-                            if (!c.Properties.Any(p => p.Name == propertyName)
-                                && (Context.Count == 0))
+                            if (!c.Properties.Any(p => p.Name == propertyName))
                             {
                                 Console.WriteLine(
                                         "WARNING: Patch {0} references property {1} which was not found on table {2}, skipping",
