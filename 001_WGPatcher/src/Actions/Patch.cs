@@ -616,9 +616,9 @@ namespace WGPatcher.Actions
                     foreach (CollectionItemValueHolder m in (NdfMapList) prop.Value)
                     {
                         NdfMap map = (NdfMap) m.Value;
-                        if (((IValueHolder) ((NdfFlatValueWrapper) map).Value).Value.Type != NdfType.Null)
+                        if (((IValueHolder) map.Value).Value.Type != NdfType.Null)
                         {
-                            return ((IValueHolder) ((NdfFlatValueWrapper) map).Value).Value.Type;
+                            return ((IValueHolder) map.Value).Value.Type;
                         }
                     }
                 }
